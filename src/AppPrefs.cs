@@ -62,7 +62,7 @@ namespace FenraLor
       {
             bool ret = false;
             // Get the path of the assembly
-            string path  = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+            string path  = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string filepath = Path.Combine(path, g_strPrefsFileName);
 
     
@@ -116,7 +116,7 @@ namespace FenraLor
     {
             bool ret = false;
         // Get the path of the assembly
-        string path  = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+        string path  = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         string filepath = Path.Combine(path, g_strPrefsFileName);
          
         // Opening with append false replaces any existing file, so every write starts from an

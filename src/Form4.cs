@@ -603,7 +603,7 @@ namespace FenraLor
 		{
 			// The description file is looked up next to the executable, and it is reopened for
 			// each code that is shown.
-			string rootDir = Path.GetDirectoryName (Assembly.GetExecutingAssembly().GetName().CodeBase);
+			string rootDir = Path.GetDirectoryName (Assembly.GetExecutingAssembly().Location);
 			// The file containing the description.  Should be sitting in the same directory we are in.
 			string sFilename = Path.Combine(rootDir, "DTC-Generic.txt");
 			StreamReader sr = null;

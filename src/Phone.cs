@@ -22,10 +22,7 @@ namespace FenraLor
 	}
 
 	/// <summary>
-	/// Callback signatures shared across the phone code: a result code, received data text, and a
-	/// Bluetooth address string.
+	/// Callback signature shared across the phone code: a result code.
 	/// </summary>
 	public delegate void TellParentResult(int nres);
-	public delegate void DataRx(string strDataRx);
-	public delegate void InformBtAddr(string strBtA);
 }
