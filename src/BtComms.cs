@@ -106,6 +106,14 @@ namespace FenraLor
             String missed_log;
 
         static bool bInLog = false;
+
+        public BtComms()
+        {
+            m_bc = new BluetoothClient();
+            RecvGuardTimer = new System.Windows.Forms.Timer();
+            RecvGuardTimer.Interval = m_nMaxWaitForRx;
+            RecvGuardTimer.Tick += new EventHandler(RecvGuardEventProcessor);
+        }
         
    
             

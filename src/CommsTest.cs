@@ -57,6 +57,11 @@ namespace FenraLor
 			InitializeComponent();
 			eObdState = ObdState.eOpenPort;
 			this.btc = btc;
+			GeneralUseTimer = new System.Windows.Forms.Timer();
+			GeneralUseTimer.Tick += new System.EventHandler(this.StartEventProcessor);
+			GeneralUseTimer.Enabled = true;
+			CommsGuardTimer = new System.Windows.Forms.Timer();
+			CommsGuardTimer.Tick += new System.EventHandler(this.CommsGuardEventProcessor);
 		}
 
 		/// <summary>
@@ -324,7 +329,7 @@ namespace FenraLor
 					}
 					else if ( (-1 == strRecvd.IndexOf("KWP")) && (-1 != strRecvd.IndexOf("PWM")) && (-1 == strRecvd.IndexOf("VPWM")) )
 					{
-						eObdState = ObdState.eKillKwpKAM;
+						eObdState = ObdState.eSetPwmTargetFilter;
 					}
 					else
 					{
