@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using FenraLor;
 using Xunit;
 
 /// <summary>
@@ -107,6 +109,37 @@ static class Ui
 		if (t == null || !double.TryParse(f.Controls.Cast<Control>().First(c => c.Visible && c.Top == t.Top && c.Left > t.Left).Text, out d))
 			return double.NaN;
 		return d;
+	}
+
+	public const string AdapterAddress = "00126F0A1B2C";
+
+	/// <summary>
+	/// Starts the adapter stand-in on a free loopback port with the car's state in args, and
+	/// lists it, bonded, in the Bluetooth devices file.
+	/// </summary>
+	public static ObdAdapter.Adapter Car(params string[] args)
+	{
+		ObdAdapter.Adapter car = new ObdAdapter.Adapter(args.Concat(new[] { "--port", "0" }).ToArray());
+		car.Start();
+		Devices(AdapterAddress + ",OBDII," + car.Port + ",yes");
+		return car;
+	}
+
+	public static void Devices(params string[] lines)
+	{
+		string file = Path.Combine(Path.GetTempPath(), "FenraLorTestDevices.txt");
+		File.WriteAllLines(file, lines);
+		Environment.SetEnvironmentVariable("BT_DEVICES", file);
+	}
+
+	/// <summary>Runs the connect screen with the saved adapter; its result.</summary>
+	public static int Handshake(BtComms btc)
+	{
+		int nResult = 0;
+		btc.m_strBtAddr = AdapterAddress;
+		CommsTest comtest = new CommsTest(r => nResult = r, btc);
+		Script(() => comtest.ShowDialog());
+		return nResult;
 	}
 
 	public static int Number(Form f, string unit)
