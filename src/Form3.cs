@@ -278,7 +278,15 @@ namespace FenraLor
 			else
 			{
 				mybtc.ActivateRx();
-				mybtc.Write(sCmd);
+				try
+				{
+					mybtc.Write(sCmd);
+				}
+				catch (System.IO.IOException)
+				{
+					// A link that has gone fails the write; BtComms' guard timer, armed before
+					// the write, then reports the silent adapter.
+				}
 			}
 		}
 

@@ -168,11 +168,16 @@ namespace ObdAdapter
 			return sb.ToString();
 		}
 
-		/// <summary>Mode 03 or 07: codes three to a frame, padded with 00 00; on CAN a count byte first.</summary>
+		/// <summary>
+		/// Mode 03 or 07: codes three to a frame, padded with 00 00; on CAN a count byte first.
+		/// With no codes the ECU does not answer.
+		/// </summary>
 		private string Codes(string mode, List<int> codes)
 		{
+			if (codes.Count == 0)
+				return "NO DATA";
 			StringBuilder sb = new StringBuilder();
-			for (int f = 0; f == 0 || f < codes.Count; f += 3)
+			for (int f = 0; f < codes.Count; f += 3)
 			{
 				sb.Append(f == 0 ? "" : "\r").Append(mode).Append(' ');
 				if (Protocol.Contains("CAN"))
