@@ -25,9 +25,13 @@ public class SimulationTests
 	[Fact]
 	public void SessionInSimulationMarksFirstAndLaterRuns()
 	{
+		string outbox = Path.Combine(Path.GetTempPath(), "FenraLorTestOutbox.txt");
+		File.Delete(outbox);
+		Environment.SetEnvironmentVariable("SMS_OUTBOX", outbox);
 		File.Delete(Prefs);
 		SimulatedSession(true);
 		Assert.Equal("SS", File.ReadAllText(Prefs).Trim());
+		Assert.False(File.Exists(outbox));
 		SimulatedSession(false);
 		Assert.Equal("ST", File.ReadAllText(Prefs).Trim());
 	}

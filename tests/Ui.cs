@@ -15,7 +15,8 @@ static class Ui
 {
 	/// <summary>
 	/// Runs `run`, which shows forms modally, while a timer carries out the steps in turn; a step
-	/// returns false until it can act. Past a minute every open form is closed, so `run` ends.
+	/// returns false until it can act. Past a minute every open form is closed, so `run` ends, and
+	/// the script fails.
 	/// </summary>
 	public static void Script(Action run, params Func<bool>[] steps)
 	{
@@ -25,11 +26,14 @@ static class Ui
 		t.Interval = 50;
 		t.Tick += delegate
 		{
-			if (next < steps.Length && steps[next]())
+			if (next >= 0 && next < steps.Length && steps[next]())
 				next++;
-			else if (sw.Elapsed.TotalSeconds > 60)
+			else if (next >= 0 && sw.Elapsed.TotalSeconds > 60)
+			{
+				next = -1;
 				foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
 					f.Close();
+			}
 		};
 		t.Enabled = true;
 		try
