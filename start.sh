@@ -4,8 +4,8 @@
 # stubs/BtDevices.txt, and Xvfb when there is no display.
 set -e
 cd "$(dirname "$0")"
-dotnet build src/FenraLor.csproj -nologo -v q -clp:ErrorsOnly\;NoSummary
-dotnet build stubs/ObdAdapter/ObdAdapter.csproj -nologo -v q -clp:ErrorsOnly\;NoSummary
+dotnet build src/FenraLor.csproj -nologo -v q "-clp:ErrorsOnly;NoSummary"
+dotnet build stubs/ObdAdapter/ObdAdapter.csproj -nologo -v q "-clp:ErrorsOnly;NoSummary"
 mono stubs/ObdAdapter/bin/Debug/net48/ObdAdapter.exe --port 35000 "$@" &
 adapter=$!
 trap 'kill $adapter 2>/dev/null' EXIT

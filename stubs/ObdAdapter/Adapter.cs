@@ -10,7 +10,7 @@
 //   --pending CODES   pending codes (default P0171)
 //   --monitors HEX    the last three data bytes of the 0101 reply (default 376520)
 //   --pid XX=HEX      the data bytes of mode 01 PID XX; "XX=" answers NO DATA for it
-//   --no-ecu          the ECU does not answer: every OBD request gets NO DATA
+//   --no-ecu          the ECU does not answer: every OBD request gets NO DATA after a second
 // Stopping it (Ctrl-C, or Stop() in-process) is how the link goes quiet.
 using System;
 using System.Collections.Generic;
@@ -197,7 +197,11 @@ namespace ObdAdapter
 			if (cmd.StartsWith("AT"))
 				return "OK";
 			if (!EcuAnswers)
+			{
+				// The adapter searches the protocols for a while before it gives up.
+				Thread.Sleep(1000);
 				return "NO DATA";
+			}
 			switch (cmd)
 			{
 				case "0100":
