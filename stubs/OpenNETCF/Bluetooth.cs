@@ -35,17 +35,15 @@ namespace OpenNETCF.Net
 		public BluetoothEndPoint(BluetoothAddress address, Guid service)
 		{
 			Address = address;
-			Service = service;
 		}
 
 		public BluetoothAddress Address { get; private set; }
-		public Guid Service { get; private set; }
 	}
 }
 
 namespace OpenNETCF.Net.Bluetooth
 {
-	public enum RadioMode { PowerOff, Connectable, Discoverable }
+	public enum RadioMode { Connectable }
 
 	public class BluetoothRadio
 	{
