@@ -224,9 +224,10 @@ namespace FenraLor
 				// The address is saved once per session, the first time a stream opens. Later runs
 				// in the same session skip saving, and fall to the else branches only if no stream
 				// is open.
-				if((bGotLastLastAddrBt == false)&&(btc.m_bBtOpened))
+				if(btc.m_bBtOpened)
 				{
-					ap.SaveLastBtAddr(btc.m_strBtAddr);
+					if(bGotLastLastAddrBt == false)
+						ap.SaveLastBtAddr(btc.m_strBtAddr);
 					bGotLastLastAddrBt = true;
 				}
                 else if (m_nDlgRes == nDlgResSimulate)

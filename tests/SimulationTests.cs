@@ -37,6 +37,22 @@ public class SimulationTests
 	}
 
 	[Fact]
+	public void SecondConnectScreenWithTheLinkStillOpenKeepsTheSavedAddress()
+	{
+		ObdAdapter.Adapter car = Ui.Car("--no-ecu");
+		File.WriteAllText(Prefs, Ui.AdapterAddress + "\r\n");
+		StartForm start = new StartForm();
+		Ui.Script(() => start.ShowDialog(),
+			() => Ui.Click(start, "Next"),
+			() => Ui.Answer("Retry"),
+			() => Ui.Answer("Yes"),
+			() => Ui.Click(Ui.Open<CommsTest>(), "Quit"),
+			() => Ui.Click(Ui.Open<Form2>(), "Done"));
+		car.Stop();
+		Assert.Equal(Ui.AdapterAddress, File.ReadAllText(Prefs).Trim());
+	}
+
+	[Fact]
 	public void ScanScreenShowsMovingSimulatedValuesAndTheTripInEachUnit()
 	{
 		int nResult = 0;
