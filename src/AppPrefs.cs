@@ -18,8 +18,8 @@ namespace FenraLor
         const string g_strPrefsFileName = "AppPrefs.txt";
         
         /// <summary>
-        /// The reader stays open between reads, but a writer is created fresh for every write and
-        /// closed straight after it.
+        /// The reader is opened for each read and closed after it, and a writer is created fresh
+        /// for every write and closed straight after it.
         /// </summary>
         System.IO.StreamReader m_PrefsFileStreamR;
         System.IO.StreamWriter m_PrefsFileStreamW;
@@ -94,7 +94,7 @@ namespace FenraLor
             {
                    // Is a 0 based index
                   int lineIndex = 0;
-                  // Lines are counted from the reader's current position. If the file ends before
+                  // Lines are counted from the start of the file. If the file ends before
                   // line nLineNo, ReadLine's null is what gets returned.
                   while ((str = m_PrefsFileStreamR.ReadLine()) != null)
                   {
@@ -102,6 +102,8 @@ namespace FenraLor
                             break;
                         lineIndex++;
                   }
+                  m_PrefsFileStreamR.Close();
+                  bPrefsFileIsOpen = false;
             }
             return str;
       }
@@ -176,9 +178,9 @@ namespace FenraLor
     {
             string str = "";
             str = ReadPrefsFileLine( 0);
-            // "00" stands for no saved address, when the file is missing or its first line is
-            // empty.
-            if( str == "")
+            // "00" stands for no saved address, when the file is missing or empty or its first
+            // line is empty.
+            if( str == null || str == "")
                  str = "00";
             return str;
     }

@@ -37,6 +37,15 @@ public class SimulationTests
 	}
 
 	[Fact]
+	public void SavedAddressReadsTheSameEachTime()
+	{
+		AppPrefs ap = new AppPrefs();
+		ap.SaveLastBtAddr(Ui.AdapterAddress);
+		Assert.Equal(Ui.AdapterAddress, ap.GetLastBtAddr());
+		Assert.Equal(Ui.AdapterAddress, ap.GetLastBtAddr());
+	}
+
+	[Fact]
 	public void SecondConnectScreenWithTheLinkStillOpenKeepsTheSavedAddress()
 	{
 		ObdAdapter.Adapter car = Ui.Car("--no-ecu");
