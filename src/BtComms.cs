@@ -62,8 +62,8 @@ namespace FenraLor
         };
       static eRxState btRxState = eRxState.eRcvIdle;
       /// <summary>
-      /// A binary reply keeps at most 8 bytes. Bytes beyond that are counted in RxDataBinaryLen but
-      /// not copied.
+      /// A binary reply keeps its first 8 bytes. Bytes beyond that are counted in RxDataBinaryLen
+      /// but neither copied nor delivered.
       /// </summary>
       static byte[] RxDataBinary = new byte[8];
       static int RxDataBinaryLen = 0;
@@ -176,9 +176,9 @@ namespace FenraLor
         //********************************************************************
         public void BluetoothRead()
         {
-            // Ends when Close clears m_bBtOpened, when Read throws, or at the break below when a
-            // reply arrives with no receive outstanding. After that nothing is read until
-            // OpenBluetooth starts a new thread.
+            // Ends when Close clears m_bBtOpened or when Read throws. After that nothing is read
+            // until OpenBluetooth starts a new thread. A reply with no receive outstanding, such
+            // as one that comes after the guard timer gave up on it, is dropped.
             while (m_bBtOpened)
             {
                   // Polls every 10 ms while no reply is awaited.
@@ -225,13 +225,13 @@ namespace FenraLor
                         // offsets 0 and 3, RxDataBinaryLen becomes 5, and all 5 bytes are
                         // converted.
                         RxDataBinaryLen += RxDataIndex;
-                        if( RxDataBinaryLen <= RxDataBinary.Length)
-                            Array.Copy( RxDataBuff, 0, RxDataBinary, RxDataBinaryLen - RxDataIndex, RxDataIndex);
+                        if( RxDataBinaryLen - RxDataIndex < RxDataBinary.Length)
+                            Array.Copy( RxDataBuff, 0, RxDataBinary, RxDataBinaryLen - RxDataIndex, Math.Min( RxDataIndex, RxDataBinary.Length + RxDataIndex - RxDataBinaryLen));
                         if( RxDataBinaryLen >= m_nlenExpected)
                         {
                               // Example: bytes 0x01 0xA2 become "b01A2".
                               strRecvd = "b";   // Prefix b marks a binary msg
-                              for( int i=0; i<RxDataBinaryLen; i++)
+                              for( int i=0; i<RxDataBinaryLen && i<RxDataBinary.Length; i++)
                                   strRecvd += RxDataBinary[i].ToString("X2");
                         }
                         else
@@ -253,7 +253,7 @@ namespace FenraLor
                   if (bRecvIsOutstanding == false)
                   {
                         strRecvd = "";
-                        break;
+                        continue;
                   }
                   // Cleared before the callback, so the guard timer cannot deliver this request a
                   // second time.
@@ -441,12 +441,12 @@ namespace FenraLor
                         // Bytes are passed in as a drib at a time, do not assume we 
                         // get expected # of bytes in the buffer.
                   RxDataBinaryLen += RxDataIndex;
-                  if( RxDataBinaryLen <= RxDataBinary.Length)
-                      Array.Copy( RxDataBuff, 0, RxDataBinary, RxDataBinaryLen - RxDataIndex, RxDataIndex);
+                  if( RxDataBinaryLen - RxDataIndex < RxDataBinary.Length)
+                      Array.Copy( RxDataBuff, 0, RxDataBinary, RxDataBinaryLen - RxDataIndex, Math.Min( RxDataIndex, RxDataBinary.Length + RxDataIndex - RxDataBinaryLen));
                   if( RxDataBinaryLen >= m_nlenExpected)
                   {
                         strRecvd = "b";    // Prefix b marks a binary msg
-                        for( int i=0; i<RxDataBinaryLen; i++)
+                        for( int i=0; i<RxDataBinaryLen && i<RxDataBinary.Length; i++)
                             strRecvd += RxDataBinary[i].ToString("X2");
                   }
                   else

@@ -108,10 +108,28 @@ public class ConnectTests
 		Assert.True(Ui.WaitUntil(() => replies.Count == 2));
 		Assert.Equal("b130000", replies[1]);
 
+		// A binary reply longer than the 8 bytes kept is delivered as its first 8.
+		btc.Write(new byte[] { 0x13, 0x00, 0x00 }, 3, 3);
+		for (n = 0; n < 3; )
+			n += s.Read(buf, n, 3 - n);
+		s.Write(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 }, 0, 10);
+		Assert.True(Ui.WaitUntil(() => replies.Count == 3));
+		Assert.Equal("b0102030405060708", replies[2]);
+
 		btc.ActivateRx();
 		btc.Write("0101");
-		Assert.True(Ui.WaitUntil(() => replies.Count == 3, 9000));
-		Assert.Equal("", replies[2]);
+		Assert.True(Ui.WaitUntil(() => replies.Count == 4, 9000));
+		Assert.Equal("", replies[3]);
+
+		// A reply that comes after the guard timer gave up is dropped, and the next one still
+		// arrives.
+		s.Write(Encoding.ASCII.GetBytes("41 01 00 \r\r>"), 0, 12);
+		Thread.Sleep(200);
+		btc.ActivateRx();
+		btc.Write("0100");
+		s.Write(Encoding.ASCII.GetBytes("41 00 BE \r\r>"), 0, 12);
+		Assert.True(Ui.WaitUntil(() => replies.Count == 5));
+		Assert.Equal("41 00 BE \r\r>", replies[4]);
 		btc.Close();
 		peer.Stop();
 	}
