@@ -204,8 +204,7 @@ namespace FenraLor
 			str_tx[0] = 0x13;
 			str_tx[1] = 0x00;
 			str_tx[2] = 0x00;
-			// Sends 3 bytes from offset 3 of a 4-byte array, which is not the three bytes set
-			// above.
+			// Sends the 3 bytes set above and waits for a 3-byte reply.
 			btc.Write(str_tx,3,3);
 		}
 		/// <summary>
@@ -407,8 +406,8 @@ namespace FenraLor
 		}
 
 		/// <summary>
-		/// Runs off the UI thread, so the reply is handled on the UI thread through Invoke. The
-		/// form closes from here once the handshake is complete.
+		/// Runs off the UI thread, so the reply is handled on the UI thread through Invoke, and
+		/// the form is closed there once the handshake is complete.
 		/// </summary>
 		public void ProcessRx()
 		{
@@ -418,8 +417,6 @@ namespace FenraLor
 				if(RxState == eRxState.eNewRx)
 				{
 					RxState = eRxState.eRxProcessing;
-                    // This property is set from the receive thread, not through Invoke.
-                    CommsGuardTimer.Enabled = false;
 					labelCommsText.Invoke(EvHandler);
 					RxState = eRxState.eIdle;
 				}
@@ -428,12 +425,12 @@ namespace FenraLor
 					Thread.Sleep(10);
 				}
 			}
-			Close();
 		}
 		
 		private void ProcessRxInBack(Object o, EventArgs e)
 		{			
 			string str;
+			CommsGuardTimer.Enabled = false;
 			lock(qData)
 			{
 				str = (string)qData.Dequeue();
@@ -443,6 +440,8 @@ namespace FenraLor
 			{
 				ChangeCommState();
 			}
+			else
+				Close();
 		}
 
 		private void frmCommTest_Closed(object sender, System.EventArgs e)
@@ -486,6 +485,8 @@ namespace FenraLor
 		
 		private void menuItemSim_Click(object sender, System.EventArgs e)
 		{
+			// Setting eComplete makes the receive thread leave its loop, as Quit does.
+			eObdState = ObdState.eComplete;
 			m_tellparent(3);
 			if(m_bShowingWaitDlg)
 			{

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -32,6 +33,25 @@ public class ConnectTests
 			btc.Close();
 			car.Stop();
 		}
+	}
+
+	[Fact]
+	public void SimulateChosenDuringTheHandshakeEndsIt()
+	{
+		ObdAdapter.Adapter car = Ui.Car("--no-ecu");
+		BtComms btc = new BtComms();
+		btc.m_strBtAddr = Ui.AdapterAddress;
+		int nResult = 0;
+		CommsTest comtest = new CommsTest(r => nResult = r, btc);
+		Ui.Script(() => comtest.ShowDialog(),
+			() => car.Received.Contains("0100") && Ui.Click(comtest, "Connect", "Simulate"));
+		// The thread that took the adapter's replies ends with the screen, before the ECU answers.
+		Thread receiver = (Thread)typeof(CommsTest).GetField("m_thdRx", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(comtest);
+		Assert.True(Ui.WaitUntil(() => !receiver.IsAlive, 500));
+		comtest.Dispose();
+		btc.Close();
+		car.Stop();
+		Assert.Equal(3, nResult);
 	}
 
 	[Fact]

@@ -142,7 +142,15 @@ static class Ui
 		int nResult = 0;
 		btc.m_strBtAddr = AdapterAddress;
 		CommsTest comtest = new CommsTest(r => nResult = r, btc);
-		Script(() => comtest.ShowDialog());
+		Control.CheckForIllegalCrossThreadCalls = true;
+		try
+		{
+			Script(() => comtest.ShowDialog());
+		}
+		finally
+		{
+			Control.CheckForIllegalCrossThreadCalls = false;
+		}
 		return nResult;
 	}
 
