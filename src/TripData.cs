@@ -104,7 +104,10 @@ namespace FenraLor
 				this.spwtch2.Start();
 
 				// We stopped accumulating MAF, so perform MAF stopwatch handling as well...
+				// The last MAF sample's time moves back by the banked time, so it now counts from
+				// the new segment's start and the next MAF interval stays whole.
 				MAFTmS_TotalTime += this.mafwtch1.ElapsedMilliseconds;
+				MAFTmS_TimeOfLast -= this.mafwtch1.ElapsedMilliseconds;
 				this.mafwtch1.Reset();
 				this.mafwtch1.Start();
 
@@ -127,8 +130,9 @@ namespace FenraLor
 				return;
 			}
 			
-			// Time Weighted Average Speed..
-			flAverageSpeedKmh =	(	(flAverageSpeedKmh * SpeedTmS_TimeOfLast) +
+			// Time Weighted Average Speed.. The old average covers all moving time up to the last
+			// sample, banked segments included.
+			flAverageSpeedKmh =	(	(flAverageSpeedKmh * (engineStatusTmS - SpeedTmS_SinceLast)) +
 							(CurrentSpeedInKmh * SpeedTmS_SinceLast) -
 							((SpeedTmS_SinceLast/2) * (CurrentSpeedInKmh - nLastRecordedSpeed))
 							)/ (engineStatusTmS);
@@ -194,8 +198,9 @@ namespace FenraLor
 			}
 			
 	
-			// Time Weighted Average MAF...
-			this.dblAverageMAF =	(	(dblAverageMAF * MAFTmS_TimeOfLast) +
+			// Time Weighted Average MAF... The old average covers all MAF time up to the last
+			// sample, banked time included.
+			this.dblAverageMAF =	(	(dblAverageMAF * (MAFTmS_TotalTime - MAFTmS_SinceLast)) +
 							(newMAF_n * MAFTmS_SinceLast) -
 							(((MAFTmS_SinceLast/2)) * (newMAF_n - MAF_t_n_minus_1))
 							)/ (MAFTmS_TotalTime);
@@ -328,9 +333,11 @@ namespace FenraLor
 				double KmsPerLitre			= flStep2/flStep3;
 
 
-				// Bound KmsPerLitre...
+				// Bound KmsPerLitre... A zero interval (no second sample yet) gives no figure, 0.
 				if (KmsPerLitre > 100)
 					KmsPerLitre = 99;
+				else if (double.IsNaN(KmsPerLitre))
+					KmsPerLitre = 0;
 
 				return KmsPerLitre;
 			}
@@ -342,7 +349,7 @@ namespace FenraLor
 			get
 			{
 				double flStep1 = this.GetAverageKmPerLitre;
-				double flMPG_n = flStep1 / .4250;
+				double flMPG_n = flStep1 * 2.825;
 
 				return flMPG_n;
 			}
@@ -542,12 +549,15 @@ namespace FenraLor
 			}
 			finally 
 			{
-				// Add the time to the log entry.
-				sw.WriteLine("----------------------------" );
-				sw.WriteLine(string.Format("{0} {1}", DateTime.Now.ToLongTimeString(), 
-					DateTime.Now.ToLongDateString()  ));
-				sw.WriteLine("----------------------------");
-				sw.Flush();
+				// Add the time to the log entry, when the file could be opened.
+				if (sw != null)
+				{
+					sw.WriteLine("----------------------------" );
+					sw.WriteLine(string.Format("{0} {1}", DateTime.Now.ToLongTimeString(), 
+						DateTime.Now.ToLongDateString()  ));
+					sw.WriteLine("----------------------------");
+					sw.Flush();
+				}
 			}
 		}
 

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Threading;
 using FenraLor;
 using Xunit;
@@ -40,5 +41,25 @@ public class TripDataTests
 		Assert.InRange(trip.GetAverageKmPerLitre, 21.5, 24.5);
 		Assert.InRange(trip.GetAverageLitrePer100km, 4.1, 4.65);
 		Assert.InRange(trip.GetKmPerLitre, 21.5, 24.5);
+		// Average and current mpg, and fuel in gallons, are all in imperial gallons.
+		Assert.InRange(trip.GetAverageMilesPerGallon / trip.GetMilesPerGallon, 0.93, 1.07);
+	}
+
+	[Fact]
+	public void AStopMidTripLeavesTheAveragesOfTheWholeTrip()
+	{
+		TripData trip = new TripData();
+		Stopwatch sw = Stopwatch.StartNew();
+		foreach (int nKmh in new[] { 72, 72, 72, 72, 72, 72, 0, 0, 0, 72, 72, 72, 72, 72, 72 })
+		{
+			trip.AddSpeed(nKmh);
+			trip.AddAirFlow(nKmh > 0 ? 10 : 3);
+			Thread.Sleep(100);
+		}
+		// Moving at 72 km/h but for the slowing and starting: about 66 km/h.
+		Assert.InRange(trip.AverageSpeedInKmH, 60, 72);
+		// 10 g/s of air moving and 3 standing, with the changes in between: 8.5 g/s on average.
+		double dblLitres = 8.5 * sw.ElapsedMilliseconds / 9.1581e6;
+		Assert.InRange(trip.GetFuelUsedInLitres, dblLitres * 0.93, dblLitres * 1.07);
 	}
 }
