@@ -1131,6 +1131,9 @@ namespace FenraLor
 		{
 			int totFaults = nPendingCount + nStoredCount;
 
+			// With no codes the "no codes" text stays as it is.
+			if (totFaults == 0)
+				return;
 			nCurrentDTCIndex ++;
 			if (nCurrentDTCIndex >= totFaults)
 				nCurrentDTCIndex = 0;

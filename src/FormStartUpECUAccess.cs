@@ -42,6 +42,8 @@ namespace FenraLor
 		protected override void Dispose( bool disposing )
 		{
 			base.Dispose( disposing );
+			if (disposing && m_animatedImage != null)
+				m_animatedImage.Dispose();
 		}
 
 		#region Windows Form Designer generated code

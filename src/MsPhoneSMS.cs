@@ -120,7 +120,7 @@ namespace FenraLor
                             Byte[] bProvSpec = new Byte[12];
                             // Bytes 4-7 hold the message class. Bytes 0-3 (options) and 8-11
                             // (replace option) stay zero, meaning none and PSRO_NONE.
-                            Buffer.BlockCopy(BitConverter.GetBytes((Int32)PROVIDER_SPECIFIC_MESSAGE_CLASS.PS_MESSAGE_CLASS3), 0, bProvSpec, 4, 4); // message class
+                            Buffer.BlockCopy(BitConverter.GetBytes((Int32)PROVIDER_SPECIFIC_MESSAGE_CLASS.PS_MESSAGE_CLASS1), 0, bProvSpec, 4, 4); // message class
 
                             // Data length in bytes
                             IntPtr dwDataSize = (IntPtr)bSMSTextMessage.Length;
