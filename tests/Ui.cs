@@ -136,7 +136,10 @@ static class Ui
 		Environment.SetEnvironmentVariable("BT_DEVICES", file);
 	}
 
-	/// <summary>Runs the connect screen with the saved adapter; its result.</summary>
+	/// <summary>
+	/// Runs the connect screen with the saved adapter; its result. As under a debugger on Windows,
+	/// a control touched from a thread other than its own throws meanwhile.
+	/// </summary>
 	public static int Handshake(BtComms btc)
 	{
 		int nResult = 0;
