@@ -418,7 +418,6 @@ namespace FenraLor
 				{
 					RxState = eRxState.eRxProcessing;
 					labelCommsText.Invoke(EvHandler);
-					RxState = eRxState.eIdle;
 				}
 				else
 				{
@@ -434,6 +433,8 @@ namespace FenraLor
 			lock(qData)
 			{
 				str = (string)qData.Dequeue();
+				// Idle before the next request goes out, so a quick reply to it is queued too.
+				RxState = eRxState.eIdle;
 			}
 			ProcessResponse(str);
 			if (eObdState != ObdState.eComplete)
