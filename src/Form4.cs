@@ -213,13 +213,13 @@ namespace FenraLor
 		{
 			if (m_ecufault.MilIsOn)
 			{
-				((Control)labelMilSts).ForeColor = Color.Red;
-				((Control)labelMilSts).Text = "MIL On";
+				labelMilSts.ForeColor = Color.Red;
+				labelMilSts.Text = "MIL On";
 			}
 			else
 			{
-				((Control)labelMilSts).ForeColor = Color.Blue;
-				((Control)labelMilSts).Text = "MIL Off";
+				labelMilSts.ForeColor = Color.Blue;
+				labelMilSts.Text = "MIL Off";
 			}
 
 			ColorMonitor(labelMisFire,m_ecufault.MisFireSupported,m_ecufault.MisFireCompleted);
@@ -234,7 +234,7 @@ namespace FenraLor
 			ColorMonitor(labelHTR,m_ecufault.HTRSupported,m_ecufault.HTRCompleted);
 			ColorMonitor(labelEGR,m_ecufault.EGRSupported,m_ecufault.EGRCompleted);
 
-			((Control)labelCodesFound).Text = "MIL Codes found: " + m_ecufault.ReportedDTCFaults.ToString();
+			labelCodesFound.Text = "MIL Codes found: " + m_ecufault.ReportedDTCFaults.ToString();
 		}
 
 
@@ -560,7 +560,7 @@ namespace FenraLor
 			// the low 14 bits become the four hex digits. Example: 0x0160 gives ndx 0, digits
 			// "0160", shown as "P0160"; 0x4123 gives ndx 1, shown as "C0123".
 			int ndx = ((fc >> 14) & 3);
-			fc = ((fc) & 0x3FFF);
+			fc = fc & 0x3FFF;
 			String sTemp = fc.ToString("X");
 			if (sTemp.Length == 1)
 				sTemp = "000" + sTemp;
@@ -587,7 +587,7 @@ namespace FenraLor
 			{
 				GenericOrEnhanced.Text = "Enhanced";
 			}
-			labelDTCCode.Text = "PCBU".Substring((ndx), 1) + sTemp;
+			labelDTCCode.Text = "PCBU".Substring(ndx, 1) + sTemp;
 			labelCodeDescription.Text = GetDescription(labelDTCCode.Text);
 
 			if (isStored)
@@ -765,7 +765,7 @@ namespace FenraLor
 									strReplyParms = strRecvd.Substring (nPos + 2, strRecvd.Length - (nPos+5));
 
 								m_ecufault.PendingDTCs = strReplyParms;
-                                (formStartUp).Hide();
+                                formStartUp.Hide();
 				
 								fltLoopState = eFaultLoopState.eComplete;
 							}

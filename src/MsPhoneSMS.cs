@@ -99,7 +99,7 @@ namespace FenraLor
                         Byte* pDest = pDestination;
 
                         // Populate 4 bytes (TypeOfNumber)
-                        Marshal.WriteInt32((IntPtr)(void*)pDest, 0);
+                        Marshal.WriteInt32((IntPtr)pDest, 0);
 
                         pDest += 4;
 
@@ -110,7 +110,7 @@ namespace FenraLor
                         // Populate 512 Bytes (Address)
                         foreach (Byte bAddr in bAddress)
                         {
-                            Marshal.WriteByte((IntPtr)(void*)pDest, bAddr);
+                            Marshal.WriteByte((IntPtr)pDest, bAddr);
                             pDest++;
                         }
                  
@@ -128,7 +128,7 @@ namespace FenraLor
                             // Send message
                             res = SmsSendMessage(smshHandle,
                                 IntPtr.Zero,
-                                (IntPtr)(void*)pDestination,
+                                (IntPtr)pDestination,
                                 IntPtr.Zero,
                                 bSMSTextMessage,
                                 dwDataSize,
