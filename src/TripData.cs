@@ -202,7 +202,7 @@ namespace FenraLor
 			// sample, banked time included.
 			this.dblAverageMAF =	(	(dblAverageMAF * (MAFTmS_TotalTime - MAFTmS_SinceLast)) +
 							(newMAF_n * MAFTmS_SinceLast) -
-							(((MAFTmS_SinceLast/2)) * (newMAF_n - MAF_t_n_minus_1))
+							((MAFTmS_SinceLast/2) * (newMAF_n - MAF_t_n_minus_1))
 							)/ (MAFTmS_TotalTime);
 
 			LogMAF(nMafCounts + "," + MAFTmS_TotalTime + "," + this.MAFTmS_SinceLast + "," + MAF_t_n_minus_1 + "," + newMAF_n + "," + dblAverageMAF);
@@ -229,7 +229,7 @@ namespace FenraLor
 		{
 
 			// DateTime ticks are 100 ns, so dividing by 10000 gives milliseconds.
-			this.startTimeTicks = (DateTime.Now.Ticks)/10000;
+			this.startTimeTicks = DateTime.Now.Ticks/10000;
 
 		}
 	
@@ -241,13 +241,13 @@ namespace FenraLor
 			{
 				// This sum is in milliseconds. Dividing by 3.6e06 ms per hour means 60 km/h over
 				// 1,800,000 ms gives 30 km.
-				long lTotalTripSpeedTimeInSeconds = this.SpeedTmS_AboveZero + this.spwtch2.ElapsedMilliseconds;
+				long lTotalTripSpeedTimeInMs = this.SpeedTmS_AboveZero + this.spwtch2.ElapsedMilliseconds;
 
 				// Total Speed Time / 3.6e06 => Total Time in Hours
-				double flStep1		= ((double)this.flAverageSpeedKmh * (double)lTotalTripSpeedTimeInSeconds) / 3.6e06;	
+				double flStep1		= (this.flAverageSpeedKmh * lTotalTripSpeedTimeInMs) / 3.6e06;	
 
 
-				LogDist(lTotalTripSpeedTimeInSeconds + "," + this.flAverageSpeedKmh + "," + flStep1);
+				LogDist(lTotalTripSpeedTimeInMs + "," + this.flAverageSpeedKmh + "," + flStep1);
 
 				return flStep1; 
 			}
@@ -285,9 +285,9 @@ namespace FenraLor
 		{
 			get
 			{
-				long lTotalTripSpeedTimeInSeconds = this.SpeedTmS_AboveZero + this.spwtch2.ElapsedMilliseconds;
+				long lTotalTripSpeedTimeInMs = this.SpeedTmS_AboveZero + this.spwtch2.ElapsedMilliseconds;
 
-				return lTotalTripSpeedTimeInSeconds;
+				return lTotalTripSpeedTimeInMs;
 			}
 		}
 
@@ -326,8 +326,8 @@ namespace FenraLor
 				// Instantaneous economy uses only the last speed interval and the last MAF
 				// interval. The speed distance is rescaled to the MAF interval length, so both
 				// sides cover the same time.
-				long flCurrTripDistation	= this.nLastRecordedSpeed * this.SpeedTmS_SinceLast;
-				double flStep1				= flCurrTripDistation / 3.6e06;
+				long lCurrTripDistance	= this.nLastRecordedSpeed * this.SpeedTmS_SinceLast;
+				double flStep1				= lCurrTripDistance / 3.6e06;
 				double flStep2				= flStep1 * this.MAFTmS_SinceLast / this.SpeedTmS_SinceLast;
 				double flStep3				= this.MAF_t_n_minus_1 * this.MAFTmS_SinceLast / 9.1581e06 ;
 				double KmsPerLitre			= flStep2/flStep3;
@@ -362,7 +362,7 @@ namespace FenraLor
 			{
 				double flDistanceKm;
 
-				long lTotalTripSpeedTimeInSeconds	= this.SpeedTmS_AboveZero + this.spwtch2.ElapsedMilliseconds;
+				long lTotalTripSpeedTimeInMs	= this.SpeedTmS_AboveZero + this.spwtch2.ElapsedMilliseconds;
 
 				long MAFTmS_SinceStart				= this.mafwtch1.ElapsedMilliseconds;
 
@@ -370,11 +370,11 @@ namespace FenraLor
 
 
 
-				if (lTotalTripSpeedTimeInSeconds > 0)
+				if (lTotalTripSpeedTimeInMs > 0)
 				{
 					// Scales the trip distance to the MAF time window, so distance and fuel cover
 					// the same span before they are divided.
-					flDistanceKm = (this.TotalTripDistanceInKm * MAFTmS_TotalTime) / lTotalTripSpeedTimeInSeconds;
+					flDistanceKm = (this.TotalTripDistanceInKm * MAFTmS_TotalTime) / lTotalTripSpeedTimeInMs;
 				}
 				else
 				{
