@@ -188,7 +188,7 @@ namespace FenraLor
 			BtComms btc = new BtComms();
 
 			AppPrefs ap = new AppPrefs();
-			bool bGotLastLastAddrBt=false;
+			bool bLastBtAddrSaved=false;
 			string strPrevBtAddr;
 			string strLastBtAddr = ap.GetLastBtAddr();
 			// Saved markers instead of an address: "00" means first run, "01" means no connection
@@ -226,9 +226,9 @@ namespace FenraLor
 				// is open.
 				if(btc.m_bBtOpened)
 				{
-					if(bGotLastLastAddrBt == false)
+					if(bLastBtAddrSaved == false)
 						ap.SaveLastBtAddr(btc.m_strBtAddr);
-					bGotLastLastAddrBt = true;
+					bLastBtAddrSaved = true;
 				}
                 else if (m_nDlgRes == nDlgResSimulate)
                 {
