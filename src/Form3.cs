@@ -381,7 +381,7 @@ namespace FenraLor
 			if (nPage != nTripPage)
 				return;
 			int nUnits = tripData.MetricUnits;
-			bool bMiles = (nUnits == 2);
+			bool bMiles = (nUnits == (int)TripData.eTripUnits.eImperial);
 			string sSpeed = bMiles ? "mph" : "km/h";
 			string[] sEconomy = { "km/l", "l/100km", "mpg" };
 			tripData.CurrSpdTitle.Text = "Speed " + sSpeed;
